@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using mshtml;
 namespace weber.Base
 {
     [ToolboxBitmap(typeof(WebBrowser))]
