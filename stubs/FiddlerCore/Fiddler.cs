@@ -19,7 +19,6 @@ namespace Fiddler
     [Flags]
     public enum FiddlerCoreStartupFlags
     {
-        None = 0,
         RegisterAsSystemProxy = 1,
         DecryptSSL = 2,
         CaptureLocalhostTraffic = 4,

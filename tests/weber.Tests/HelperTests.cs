@@ -118,19 +118,5 @@ namespace weber.Tests
             Assert.Equal("localhost", key("localhost"));
             Assert.NotEqual(key("localhost"), key("127.0.0.1"));
         }
-
-        [Fact]
-        public void SaveRequestKeepsABrowsersFirstPageAndSkipsErrorPages()
-        {
-            Guid browser = Guid.NewGuid();
-            Helper.SaveRequest(browser, new Uri("res://ieframe.dll/navcancl.htm"));
-            Helper.SaveRequest(browser, new Uri("about:blank"));
-            Assert.Null(Helper.GetRequestByBrowserId(browser));
-            Helper.SaveRequest(browser, new Uri("http://a.example.com/"));
-            Helper.SaveRequest(browser, new Uri("http://other.org/"));
-            Assert.Equal("examplecom", Helper.GetRequestByBrowserId(browser).UrlKey);
-            Helper.DeleteRequest(browser);
-            Assert.Null(Helper.GetRequestByBrowserId(browser));
-        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
@@ -21,6 +22,7 @@ namespace weber.Tests
 
         static App()
         {
+            Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
             Helper.AppInit();
             Proxy = WebRequest.DefaultWebProxy;
         }
@@ -53,6 +55,32 @@ namespace weber.Tests
             thread.Start();
             thread.Join();
             error?.Throw();
+        }
+
+        internal static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 1000 && !done(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(done());
+        }
+
+        // Types an address into the address box and presses Enter.
+        internal static void Enter(MainForm form, string address)
+        {
+            ToolStripTextBox url = Item<ToolStripTextBox>(form, "txtUrl");
+            url.Text = address;
+            typeof(ToolStripControlHost).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(url, new object[] { new KeyPressEventArgs((char)Keys.Enter) });
+        }
+
+        // Waits until the page that the tab is opening has loaded, and returns the address box.
+        internal static string Loaded(MainForm form)
+        {
+            Assert.Equal(Cursors.WaitCursor, form.Cursor);
+            Until(() => form.Cursor == Cursors.Default);
+            return Item<ToolStripTextBox>(form, "txtUrl").Text;
         }
 
         internal static T Item<T>(MainForm form, string name) where T : ToolStripItem
