@@ -110,11 +110,7 @@ namespace weber.Tests
             using (Site target = new Site("localhost"))
             using (Site page = new Site("127.0.0.1"))
             {
-                page.Answer = c =>
-                {
-                    c.Response.Redirect(target.Root + "b");
-                    return "";
-                };
+                page.RedirectTo(target.Root + "b");
                 App.Run(form =>
                 {
                     App.Enter(form, page.Root + "a");

@@ -129,6 +129,15 @@ namespace weber.Tests
             }
         }
 
+        internal void RedirectTo(string url)
+        {
+            Answer = c =>
+            {
+                c.Response.Redirect(url);
+                return "";
+            };
+        }
+
         public void Dispose()
         {
             listener.Close();
