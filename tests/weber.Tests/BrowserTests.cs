@@ -56,7 +56,11 @@ namespace weber.Tests
             using (ManualResetEvent answer = new ManualResetEvent(false))
             using (Site page = new Site("127.0.0.1"))
             {
-                page.Answer = c => answer.WaitOne(10000) ? "" : "";
+                page.Answer = c =>
+                {
+                    answer.WaitOne(10000);
+                    return "";
+                };
                 App.Run(form =>
                 {
                     App.Enter(form, page.Root + "slow");
@@ -74,7 +78,15 @@ namespace weber.Tests
             using (ManualResetEvent answer = new ManualResetEvent(false))
             using (Site page = new Site("127.0.0.1"))
             {
-                page.Answer = c => c.Request.Url.AbsolutePath == "/a" ? "<img src=\"slow.png\">" : answer.WaitOne(10000) ? "" : "";
+                page.Answer = c =>
+                {
+                    if (c.Request.Url.AbsolutePath == "/a")
+                    {
+                        return "<img src=\"slow.png\">";
+                    }
+                    answer.WaitOne(10000);
+                    return "";
+                };
                 App.Run(form =>
                 {
                     ToolStripItem status = App.Item<ToolStripStatusLabel>(form, "lblStatus");
