@@ -75,14 +75,11 @@ namespace weber
                 string requestedUrl = uri.AbsoluteUri.ToLower();
                 if (!requestedUrl.Contains("unknownprotocol.htm") && !requestedUrl.Contains("navcancl.htm"))
                 {
-                    RequestInfo req = GetRequestByBrowserId(browserId);
-                    if (req == null)
+                    DeleteRequest(browserId);
+                    RequestInfo req = new RequestInfo(browserId, uri);
+                    lock (_lockObj)
                     {
-                        req = new RequestInfo(browserId, uri);
-                        lock (_lockObj)
-                        {
-                            Requests.Add(req);
-                        }
+                        Requests.Add(req);
                     }
                 }
             }

@@ -62,6 +62,8 @@ namespace weber.Tests
                     curl.WaitForExit();
                     Assert.Equal(0, curl.ExitCode);
                     Assert.Equal(new[] { "/c" }, other.Requests);
+                    Helper.SaveRequest(browser, new Uri(other.Root));
+                    Assert.Contains("page", App.Get(other.Root + "d"));
                 }
                 finally
                 {
