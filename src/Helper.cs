@@ -53,11 +53,17 @@ namespace weber
                 if (oldReq == null)
                 {
                     oSession.Abort();
-                    AbortedSessions.Add(oSession);
+                    lock (_lockObj)
+                    {
+                        AbortedSessions.Add(oSession);
+                    }
                 }
                 else
                 {
-                    AllowedSessions.Add(oSession);
+                    lock (_lockObj)
+                    {
+                        AllowedSessions.Add(oSession);
+                    }
                 }
             }
         }
@@ -95,6 +101,8 @@ namespace weber
                 {
                     Requests.Remove(temp);
                 }
+                AbortedSessions.Clear();
+                AllowedSessions.Clear();
             }
         }
 

@@ -110,6 +110,7 @@ namespace weber.Tests
                 {
                     App.Enter(form, page.Root);
                     App.Loaded(form);
+                    Assert.Empty(Helper.AllowedSessions);
                 });
                 Assert.Equal(new[] { "/", "/own.png" }, page.Requests);
                 Assert.Empty(other.Requests);
