@@ -149,7 +149,8 @@ namespace Fiddler
                             session.oResponse.headers.Add(header);
                         }
                         AfterSessionComplete?.Invoke(session);
-                        stream.Write(bytes, 0, bytes.Length);
+                        Write(stream, head[0] + "\r\nProxy-Connection: close\r\n");
+                        stream.Write(bytes, head[0].Length + 2, bytes.Length - head[0].Length - 2);
                     }
                 }
             }
