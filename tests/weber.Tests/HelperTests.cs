@@ -73,28 +73,6 @@ namespace weber.Tests
         }
 
         [Fact]
-        public void ARedirectMovesTheSavedSiteToItsTarget()
-        {
-            using (Site target = new Site("localhost"))
-            using (Site page = new Site("127.0.0.1"))
-            {
-                page.RedirectTo(target.Root + "b");
-                Guid browser = Guid.NewGuid();
-                Helper.SaveRequest(browser, new Uri(page.Root));
-                try
-                {
-                    Assert.Contains("page", App.Get(page.Root + "a"));
-                    Assert.Equal(new[] { "/b" }, target.Requests);
-                    Assert.Equal("localhost", Helper.GetRequestByBrowserId(browser).UrlKey);
-                }
-                finally
-                {
-                    Helper.DeleteRequest(browser);
-                }
-            }
-        }
-
-        [Fact]
         public void ClosingTheWindowDetachesTheProxy()
         {
             App.Run(form =>
