@@ -31,8 +31,8 @@ namespace weber
             {
                 if (oSession.LocalProcessID == CurrentProcessID)
                 {
-                    RequestInfo temp = new RequestInfo(Guid.Empty, new Uri(oSession.fullUrl));
-                    RequestInfo oldReq = GetRequestByUrlKey(temp.UrlKey);
+                    RequestInfo req = new RequestInfo(Guid.Empty, new Uri(oSession.fullUrl));
+                    RequestInfo oldReq = GetRequestByUrlKey(req.UrlKey);
                     if (oldReq != null)
                     {
                         string newReqUrl = oSession.oResponse.headers["location"];
@@ -93,13 +93,12 @@ namespace weber
 
         internal static void DeleteRequest(Guid browserId)
         {
-            RequestInfo temp;
             lock (_lockObj)
             {
-                temp = Requests.Where(x => x.BrowserId == browserId).FirstOrDefault();
-                if (temp != null)
+                RequestInfo req = Requests.Where(x => x.BrowserId == browserId).FirstOrDefault();
+                if (req != null)
                 {
-                    Requests.Remove(temp);
+                    Requests.Remove(req);
                 }
                 AbortedSessions.Clear();
                 AllowedSessions.Clear();
@@ -108,22 +107,18 @@ namespace weber
 
         internal static RequestInfo GetRequestByBrowserId(Guid browserId)
         {
-            RequestInfo req = null;
             lock (_lockObj)
             {
-                req = Requests.Where(x => x.BrowserId == browserId).FirstOrDefault();
+                return Requests.Where(x => x.BrowserId == browserId).FirstOrDefault();
             }
-            return req;
         }
 
         internal static RequestInfo GetRequestByUrlKey(string urlKey)
         {
-            RequestInfo req = null;
             lock (_lockObj)
             {
-                req = Requests.Where(x => string.Compare(x.UrlKey, urlKey, true) == 0).FirstOrDefault();
+                return Requests.Where(x => string.Compare(x.UrlKey, urlKey, true) == 0).FirstOrDefault();
             }
-            return req;
         }
     }
     public class RequestInfo
