@@ -105,14 +105,6 @@ namespace weber
             }
         }
 
-        internal static RequestInfo GetRequestByBrowserId(Guid browserId)
-        {
-            lock (_lockObj)
-            {
-                return Requests.Where(x => x.BrowserId == browserId).FirstOrDefault();
-            }
-        }
-
         internal static RequestInfo GetRequestByUrlKey(string urlKey)
         {
             lock (_lockObj)
